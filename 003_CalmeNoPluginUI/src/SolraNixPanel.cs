@@ -269,6 +269,7 @@ public class SolraNixPanel : Panel
                 },
                 new Label { Text = "Domain:" }, domainDrop,
                 new Label { Text = "Output:" }, modeDrop,
+                new Label { Text = "Model:" }, modelDrop, modelDescLabel,
                 new StackLayout
                 {
                     Orientation = Orientation.Horizontal,

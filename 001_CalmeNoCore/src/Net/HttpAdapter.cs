@@ -24,7 +24,7 @@ public class HttpAdapter: IDisposable
         PropertyNamingPolicy        = JsonNamingPolicy.CamelCase
     };
     
-    public string BackendUrl => "https://api.plugin-backend.example";
+    public string BackendUrl => Environment.GetEnvironmentVariable("SOLRANIX_BACKEND_URL") ?? "https://api.plugin-backend.example";
 
     private readonly HttpClient _http;
     private string? _token;

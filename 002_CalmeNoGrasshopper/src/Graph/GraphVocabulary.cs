@@ -1,8 +1,8 @@
 namespace CalmeNo.Grasshopper.Graph
 {
     using System.Collections.Generic;
-    using Grasshopper;
-    using Grasshopper.Kernel;
+    using global::Grasshopper;
+    using global::Grasshopper.Kernel;
 
     /// <summary>
     /// Maps short type names onto library components by display name, category and subcategory.

@@ -11,6 +11,7 @@ using CalmeNo.Core.Capture;
 using CalmeNo.Core.Execution;
 using CalmeNo.Core.Models;
 using CalmeNo.Core.Net;
+using CalmeNo.Grasshopper;
 using Rhino;
 
 namespace CalmeNo.Plugin.UI.ViewModels;
@@ -387,7 +388,7 @@ public class MainViewModel : INotifyPropertyChanged
                 {
                     try
                     {
-                        var results = _executor.ExecuteAll(doc, result.Calls, refreshView: true);
+                        var results = _executor.ExecuteAll(doc, result.Calls, rollbackOnFailure: true);
                         lastStep = results.LastOrDefault();
                     }
                     catch (Exception ex)
@@ -558,7 +559,7 @@ public class MainViewModel : INotifyPropertyChanged
         {
             try
             {
-                StatusText = GraphInjector.Inject(graphJson, null);
+                StatusText = SolraNixGraphHost.InjectFromJson(graphJson, null);
             }
             catch (Exception ex)
             {
