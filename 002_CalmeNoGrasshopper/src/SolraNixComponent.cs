@@ -386,6 +386,7 @@ public class SolraNixComponent : GH_Component
         var plan = Task.Run(async () =>
             await _httpAdapter.PollUntilDoneAsync(submitResp.JobId)
         ).GetAwaiter().GetResult();
+        if (plan is null) error = _httpAdapter.LastError;
         PrismLog.Info($"SubmitAndPoll: poll returned — success={plan?.Success}, " +
                       $"calls={plan?.Calls?.Count ?? 0}, err={plan?.Error ?? _httpAdapter.LastError ?? "none"}");
         return plan;

@@ -27,25 +27,32 @@ var doc = RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
 RhinoApp.RunScript("SolraNix", true);
 Console.WriteLine($"SolraNix panel open: {Panels.IsPanelVisible(SolraNixPanel.PanelId)}");
 
-var plugin = SolraNixPlugin.Instance;
-var vm = new MainViewModel(plugin.State, plugin.Http, plugin.Executor)
+// The panel lives on Rhino's UI thread.
+var loggedIn = false;
+RhinoApp.RunOnUiThread(async () =>
 {
-    Username = positional[0],
-    Password = positional[1],
-};
-await vm.LoginAsync();
-Console.WriteLine($"Panel: {vm.StatusText}");
-if (!vm.StatusText.StartsWith("Logged in")) return 1;
+    var plugin = SolraNixPlugin.Instance;
+    var vm = new MainViewModel(plugin.State, plugin.Http, plugin.Executor)
+    {
+        Username = positional[0],
+        Password = positional[1],
+    };
+    await vm.LoginAsync();
+    Console.WriteLine($"Panel: {vm.StatusText}");
+    loggedIn = vm.StatusText.StartsWith("Logged in");
+    if (!loggedIn) return;
 
-vm.Prompt = positional[2];
-vm.OutputMode = graph ? SolraNixOutputMode.Graph : SolraNixOutputMode.Geometry;
-await vm.RunPromptAsync();
-Console.WriteLine($"Panel: {vm.StatusText}");
-foreach (var obj in doc.Objects)
-{
-    var box = obj.Geometry.GetBoundingBox(true);
-    Console.WriteLine($"Document: {obj.ObjectType} {box.Min} to {box.Max}");
-}
+    vm.Prompt = positional[2];
+    vm.OutputMode = graph ? SolraNixOutputMode.Graph : SolraNixOutputMode.Geometry;
+    await vm.RunPromptAsync();
+    Console.WriteLine($"Panel: {vm.StatusText}");
+    foreach (var obj in doc.Objects)
+    {
+        var box = obj.Geometry.GetBoundingBox(true);
+        Console.WriteLine($"Document: {obj.ObjectType} {box.Min} to {box.Max}");
+    }
+});
+if (!loggedIn) return 1;
 
 using var gh = new GH_Document();
 var component = new SolraNixComponent();

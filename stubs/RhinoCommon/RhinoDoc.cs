@@ -1,5 +1,6 @@
 // Stand-in for Rhino's RhinoCommon SDK (no registry serves it): the document with its tables and
 // undo records, and the application object. Only the members SolraNix, its host and its scripts call.
+using System.Collections.Concurrent;
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -98,7 +99,37 @@ public static class RhinoApp
 {
     public static Version Version => typeof(RhinoApp).Assembly.GetName().Version!;
 
-    /// <summary>There is one thread here, so the delegate runs at once on the calling thread.</summary>
+    /// <summary>
+    /// Host side: runs main on Rhino's UI thread, which here is the calling thread with a message
+    /// loop that serves what is posted to it in order, until main has finished.
+    /// </summary>
+    public static void RunOnUiThread(Func<Task> main)
+    {
+        var previous = SynchronizationContext.Current;
+        var loop = new UiThreadContext();
+        SynchronizationContext.SetSynchronizationContext(loop);
+        try
+        {
+            var task = main();
+            task.ContinueWith(_ => loop.Queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (callback, state) in loop.Queue.GetConsumingEnumerable()) callback(state);
+            task.GetAwaiter().GetResult();
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    sealed class UiThreadContext : SynchronizationContext
+    {
+        public BlockingCollection<(SendOrPostCallback, object?)> Queue { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            try { Queue.Add((d, state)); }
+            catch (InvalidOperationException) { base.Post(d, state); }   // the loop has ended
+        }
+    }
+
+    /// <summary>The caller is on the UI thread here, so the delegate runs at once.</summary>
     public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
 
     /// <summary>Runs a loaded command by its English name in the active document.</summary>

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Reflection;
 using CalmeNo.Core.Capture;
 using CalmeNo.Core.Execution;
+using CalmeNo.Core.Models;
 using CalmeNo.Core.Net;
 using CalmeNo.Core.Tools;
 using CalmeNo.Grasshopper;
@@ -218,5 +219,46 @@ public class CoreTests
         Assert.StartsWith(Path.GetTempPath(), PrismLog.LogPath);
         PrismLog.Error("log test", new InvalidOperationException("bad"));
         Assert.Contains("[ERROR] log test — InvalidOperationException: bad", File.ReadAllText(PrismLog.LogPath));
+    }
+
+    [Fact]
+    public async Task HttpAdapterCallsTheBackend()
+    {
+        Backend.Use();
+        using var http = new HttpAdapter();
+        Assert.True(await http.CheckHealthAsync());
+        Assert.Null(await http.GetModelsAsync());
+        Assert.Equal("HTTP 401", http.LastError);
+
+        var name = $"u{Guid.NewGuid():N}";
+        Assert.Null(await http.RegisterAsync(name, "", "pw"));
+        Assert.Equal("HTTP 400", http.LastError);
+        Assert.Equal(name, (await http.RegisterAsync(name, $"{name}@example.com", "pw"))!.Username);
+        Assert.Null(await http.RegisterAsync(name, "other@example.com", "pw"));
+        Assert.Equal("HTTP 409", http.LastError);
+        Assert.NotNull(await http.LoginAsync($"{name}@example.com", "pw"));
+        Assert.True(http.IsAuthenticated);
+
+        var subscription = await http.GetSubscriptionAsync();
+        Assert.False(subscription!.IsActive);
+        Assert.Equal(0, subscription.CreditsBalance);
+        Assert.True(Assert.Single((await http.GetModelsAsync())!).IsDefault);
+
+        var job = await http.SubmitPlanJobAsync(new PlanRequest { Prompt = "1" });
+        Assert.Equal("Running", (await http.GetJobStatusAsync(job!.JobId))!.StatusName);
+        var plan = await http.PollUntilDoneAsync(job.JobId);
+        Assert.Equal("1", Assert.Single(plan!.Calls).Params.GetProperty("code").GetString());
+
+        var cancelled = await http.SubmitPlanJobAsync(new PlanRequest { Prompt = "1" });
+        Assert.True(await http.CancelJobAsync(cancelled!.JobId));
+        Assert.Null(await http.PollUntilDoneAsync(cancelled.JobId));
+        Assert.Equal("Job cancelled", http.LastError);
+
+        // Another user's job is not found.
+        using var alice = new HttpAdapter();
+        await alice.LoginAsync("alice", "secret");
+        Assert.Null(await alice.GetJobStatusAsync(job.JobId));
+        Assert.Equal("HTTP 404", alice.LastError);
+        Assert.False(await alice.CancelJobAsync(job.JobId));
     }
 }

@@ -77,4 +77,15 @@ static class Backend
         await action();
         return Store.Jobs.Values.Where(j => !before.Contains(j.Id)).OrderBy(j => j.Created).Select(j => j.Request).ToList();
     }
+
+    /// <summary>Plays the planner's part for the next job: answers it with that result.</summary>
+    public static async Task Answer(Func<Task> action, object result)
+    {
+        var before = Store.Jobs.Keys.ToHashSet();
+        var run = action();
+        PlanJob? job;
+        while ((job = Store.Jobs.Values.FirstOrDefault(j => !before.Contains(j.Id))) is null) await Task.Delay(20);
+        lock (job) (job.Status, job.Result) = (2, result);
+        await run;
+    }
 }
