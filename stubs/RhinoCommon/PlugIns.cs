@@ -76,7 +76,7 @@ namespace Rhino.PlugIns
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
+    public enum Result { Success, Failure }
 
     public enum RunMode { Interactive, Scripted }
 

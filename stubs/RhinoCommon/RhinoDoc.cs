@@ -9,7 +9,7 @@ using Rhino.PlugIns;
 
 namespace Rhino;
 
-public enum UnitSystem { None, Millimeters, Centimeters, Meters, Inches, Feet }
+public enum UnitSystem { None, Millimeters }
 
 public sealed class RhinoDoc : IDisposable
 {
