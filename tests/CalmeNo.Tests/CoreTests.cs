@@ -260,5 +260,8 @@ public class CoreTests
         Assert.Null(await alice.GetJobStatusAsync(job.JobId));
         Assert.Equal("HTTP 404", alice.LastError);
         Assert.False(await alice.CancelJobAsync(job.JobId));
+        // A status that keeps failing ends the poll with its error.
+        Assert.Null(await alice.PollUntilDoneAsync(job.JobId));
+        Assert.Equal("HTTP 404", alice.LastError);
     }
 }

@@ -16,6 +16,7 @@ public class HttpAdapter: IDisposable
     private static readonly TimeSpan PollTimeout   = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan AuthTimeout   = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan HealthTimeout = TimeSpan.FromSeconds(5);
+    private const int MaxPollFailures = 5;
 
     private static readonly JsonSerializerOptions _json = new()
     {
@@ -202,11 +203,15 @@ public class HttpAdapter: IDisposable
         IProgress<string>? progress = null,
         CancellationToken ct = default)
     {
+        // Consecutive failed status reads; a status that keeps failing ends the poll with its
+        // LastError.
+        int failures = 0;
         while (!ct.IsCancellationRequested)
         {
             await Task.Delay(1500, ct);
             var status = await GetJobStatusAsync(jobId, ct);
-            if (status is null) continue;
+            if (status is null) { if (++failures == MaxPollFailures) return null; continue; }
+            failures = 0;
 
             progress?.Report(status.StatusName);
 
@@ -285,10 +290,10 @@ public class HttpAdapter: IDisposable
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
     }
 
-    private static async Task<T?> DeserializeAsync<T>(HttpResponseMessage resp, CancellationToken ct)
+    private async Task<T?> DeserializeAsync<T>(HttpResponseMessage resp, CancellationToken ct)
     {
         try { return await resp.Content.ReadFromJsonAsync<T>(_json, ct); }
-        catch { return default; }
+        catch (Exception ex) { LastError = ex.Message; return default; }
     }
 
     public void Dispose() => _http.Dispose();
