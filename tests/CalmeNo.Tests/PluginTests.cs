@@ -177,6 +177,7 @@ public class PluginTests
         await run;
 
         Assert.Equal("Cancelled.", vm.StatusText);
+        Assert.Null(SolraNixPlugin.Instance.State.InterruptedJobId);
         Assert.Empty(RhinoDoc.ActiveDoc!.Objects);
         var job = Backend.Store.Jobs.Values.MaxBy(j => j.Created)!;
         for (var i = 0; i < 100 && job.Status != 4; i++) await Task.Delay(20);

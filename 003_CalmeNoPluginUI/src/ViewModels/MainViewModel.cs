@@ -357,7 +357,7 @@ public class MainViewModel : INotifyPropertyChanged
                 _currentJobId = submitResp.JobId;
 
                 // Persist enough state to recover this job if Rhino is closed
-                // mid-run. Cleared once the job completes.
+                // mid-run. Cleared once the job completes, fails or is cancelled.
                 _state.SaveInterruptedJob(submitResp.JobId, Prompt, iterationNumber, _qualityScores);
 
                 StatusText = "Waiting for AI…";
@@ -499,6 +499,8 @@ public class MainViewModel : INotifyPropertyChanged
         finally
         {
             IsRunning = false;
+            // A job this run submitted is no longer one to recover.
+            if (_currentJobId is not null) _state.ClearInterruptedJob();
             _currentJobId = null;
             _cts?.Dispose();
             _cts = null;
