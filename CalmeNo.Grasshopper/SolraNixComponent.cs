@@ -147,7 +147,6 @@ public class SolraNixComponent : GH_Component
             return;
         }
 
-        var refPath = refPathIn;
         Message = "Running…";
         PrismLog.Info($"Run fired — mode={(asGraph ? "graph" : "geometry")}, " +
                       $"prompt='{PrismLog.Short(prompt)}', logFile={PrismLog.LogPath}");
@@ -155,11 +154,11 @@ public class SolraNixComponent : GH_Component
         if (asGraph)
         {
             // Structured gh-graph/1 → emit_gh_graph → live wired components on the canvas.
-            SolveGraph(DA, prompt, refPath, ghxPathIn);
+            SolveGraph(DA, prompt, refPathIn, ghxPathIn);
             return;
         }
 
-        SolveGeometry(DA, prompt, refPath);
+        SolveGeometry(DA, prompt, refPathIn);
     }
 
     /// <summary>
@@ -278,8 +277,6 @@ public class SolraNixComponent : GH_Component
             // (100, 40) it starts at (350, 40).
             var pivot = Attributes?.Pivot ?? PointF.Empty;
             var origin = new PointF(pivot.X + 250f, pivot.Y);
-            // Captured for the callback, which runs after this solve has returned.
-            string? capturedGhx = ghxPath;
             // The canvas cannot be changed in the middle of a solution, so placement is deferred
             // to a scheduled one 5 ms later.
             gh.ScheduleSolution(5, doc =>
@@ -289,7 +286,7 @@ public class SolraNixComponent : GH_Component
                 PrismLog.Info($"graph: injection done — ok={res.Ok}, {res.NodesPlaced} nodes, {res.WiresMade} wires; {PrismLog.Short(res.Summary)}");
                 // Optional: also save the same definition to a .ghx (build a throwaway doc).
                 var ghxNote = "";
-                if (res.Ok && !string.IsNullOrWhiteSpace(capturedGhx))
+                if (res.Ok && !string.IsNullOrWhiteSpace(ghxPath))
                 {
                     try
                     {
@@ -297,8 +294,8 @@ public class SolraNixComponent : GH_Component
                         // The .ghx is built from a separate document so the file holds only the
                         // generated graph, not the rest of the live canvas.
                         GraphBuilder.Populate(throwaway, spec);
-                        ghxNote = GraphBuilder.WriteGhx(throwaway, capturedGhx!, out var ghErr)
-                            ? " · saved " + Path.GetFileName(capturedGhx)
+                        ghxNote = GraphBuilder.WriteGhx(throwaway, ghxPath, out var ghErr)
+                            ? " · saved " + Path.GetFileName(ghxPath)
                             : " · .ghx save failed: " + ghErr;
                     }
                     catch (Exception saveEx)

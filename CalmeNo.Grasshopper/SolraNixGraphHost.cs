@@ -33,11 +33,11 @@ public static class SolraNixGraphHost
             string target;
             if (!string.IsNullOrWhiteSpace(ghxPath))
             {
-                target = ghxPath!;
+                target = ghxPath;
                 var dir = Path.GetDirectoryName(target);
                 // A bare file name has an empty directory part; creating it is skipped then and
                 // the file is written relative to the current directory.
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir!);
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             }
             else
             {
@@ -82,10 +82,9 @@ public static class SolraNixGraphHost
             try { ghApp.GetType().GetMethod("ShowEditor", Type.EmptyTypes)?.Invoke(ghApp, null); } catch { /* best-effort */ }
 
             PrismLog.Info($"panel-graph: opened {Path.GetFileName(target)} (ok={opened}), {spec.Nodes.Count} nodes / {spec.Edges.Count} edges");
-            var summary = opened
+            return opened
                 ? $"Graph: {spec.Nodes.Count} nodes / {spec.Edges.Count} wires opened in Grasshopper."
                 : $"Graph saved to {target}; open it manually in Grasshopper.";
-            return summary;
         }
         catch (Exception ex)
         {

@@ -384,7 +384,7 @@ public class MainViewModel : INotifyPropertyChanged
                 ToolStepResult? lastStep = null;
                 // Document edits are made on the UI thread. lastStep is written inside the
                 // callback and read after it.
-                RhinoApp.InvokeOnUiThread(new Action(() =>
+                RhinoApp.InvokeOnUiThread(() =>
                 {
                     try
                     {
@@ -399,7 +399,7 @@ public class MainViewModel : INotifyPropertyChanged
                             $"Executor threw {ex.GetType().Name}: {ex.Message}. Automatic repair stopped because rollback could not be confirmed.",
                             canRetry: false);
                     }
-                }));
+                });
 
                 // A null lastStep (executor returned no results) does not match this pattern and
                 // is treated as success. Only the last step's outcome decides retry or stop.
@@ -520,7 +520,7 @@ public class MainViewModel : INotifyPropertyChanged
                 && code.ValueKind == JsonValueKind.String)
             {
                 var s = code.GetString();
-                if (!string.IsNullOrWhiteSpace(s)) return s!;
+                if (!string.IsNullOrWhiteSpace(s)) return s;
             }
         }
         return null;
