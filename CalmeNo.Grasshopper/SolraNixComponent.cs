@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Grasshopper.Kernel;
+using CalmeNo.Core;
 using CalmeNo.Core.Execution;
 using CalmeNo.Core.Models;
 using CalmeNo.Core.Net;
@@ -169,7 +170,7 @@ public class SolraNixComponent : GH_Component
     {
         try
         {
-            var request = BuildRequest(prompt, refPath, "script");
+            var request = BuildRequest(prompt, refPath, RhinoOutputMode.Script);
             // Blocks the solve until the job finishes or polling gives up, so the canvas stays
             // unresponsive for the whole job.
             var plan = SubmitAndPoll(request, out var error);
@@ -225,7 +226,7 @@ public class SolraNixComponent : GH_Component
     {
         try
         {
-            var request = BuildRequest(prompt, refPath, "graph");
+            var request = BuildRequest(prompt, refPath, RhinoOutputMode.Graph);
             var plan = SubmitAndPoll(request, out var error);
             if (plan is null || !plan.Success)
             {
@@ -237,7 +238,7 @@ public class SolraNixComponent : GH_Component
 
             // Expect the emit_gh_graph call carrying the gh-graph/1 definition.
             var call = plan.Calls.FirstOrDefault(
-                c => string.Equals(c.Tool, "emit_gh_graph",
+                c => string.Equals(c.Tool, RhinoTools.EmitGhGraph,
                                    StringComparison.Ordinal));
             // Graph mode accepts only an emit_gh_graph call; listing the tools received shows what
             // came back instead.
@@ -355,9 +356,9 @@ public class SolraNixComponent : GH_Component
             Target = 2,
             Context = new Dictionary<string, object?>
             {
-                ["rhino_lang"] = "csharp",
+                ["rhino_lang"] = Config.RhinoLang,
                 ["host"] = "grasshopper",
-                ["rhino_mode"] = rhinoMode,
+                [RhinoOutputMode.ContextKey] = rhinoMode,
             },
             ReferenceImageBase64 = referenceB64,
             IterationNumber = 0,

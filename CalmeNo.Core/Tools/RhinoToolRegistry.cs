@@ -6,7 +6,7 @@ public static class RhinoToolRegistry
 {
     public static void RegisterAll(ToolExecutor executor)
     {
-        executor.Register("execute_rhino_code",   EscapeHatchCSharp.ExecuteCode);
-        executor.Register("execute_rhino_python", EscapeHatchPython.ExecuteCode);
+        executor.Register(RhinoTools.ExecuteCSharp, EscapeHatchCSharp.ExecuteCode);
+        executor.Register(RhinoTools.ExecutePython, EscapeHatchPython.ExecuteCode);
     }
 }

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using CalmeNo.Core;
 using CalmeNo.Core.Capture;
 using CalmeNo.Core.Execution;
 using CalmeNo.Core.Models;
@@ -308,7 +309,7 @@ public class MainViewModel : INotifyPropertyChanged
             // Grasshopper — no script execution.
             if (IsGraphMode)
             {
-                ctx["rhino_mode"] = "graph";
+                ctx[RhinoOutputMode.ContextKey] = RhinoOutputMode.Graph;
                 ctx["host"] = "grasshopper";
             }
 
@@ -331,7 +332,7 @@ public class MainViewModel : INotifyPropertyChanged
                 // Refresh live signals each pass: the scene may have changed
                 // between iterations.
                 ctx["object_count"] = doc.Objects.Count(o => !o.IsDeleted);
-                ctx["doc_inventory"] = DocumentInventory.Build(doc, 200);
+                ctx["doc_inventory"] = DocumentInventory.Build(doc, DocumentInventory.MaxListedObjects);
 
                 var request = new PlanRequest
                 {
@@ -534,13 +535,13 @@ public class MainViewModel : INotifyPropertyChanged
     {
         // Tool names match exactly and case-sensitively. Only the first matching call is used.
         var graphCall = result.Calls.FirstOrDefault(c =>
-            string.Equals(c.Tool, "emit_gh_graph", StringComparison.Ordinal));
+            string.Equals(c.Tool, RhinoTools.EmitGhGraph, StringComparison.Ordinal));
         if (graphCall is null)
         {
             var got = result.Calls.Count == 0
                 ? "none"
                 : string.Join(", ", result.Calls.Select(c => c.Tool));
-            StatusText = $"❌ Graph mode: backend returned no '{"emit_gh_graph"}' call (got: {got}).";
+            StatusText = $"❌ Graph mode: backend returned no '{RhinoTools.EmitGhGraph}' call (got: {got}).";
             return;
         }
 
