@@ -55,18 +55,18 @@ public static class GuardedExecution
         }
 
         // These checks are read before End, because End changes CurrentRecord and NextRecord.
-        var allActionsIsOpen = undo.CurrentRecord == record;
-        var recordWasCompacted = allActionsIsOpen && undo.NextRecord == markerIndex;
+        var recordIsOpen = undo.CurrentRecord == record;
+        var recordWasCompacted = recordIsOpen && undo.NextRecord == markerIndex;
         // End is called only when our record is still the open one; closing someone else's record
         // would corrupt the stack.
-        var allActionsWasClosed = undo.CurrentRecord == record && undo.End(record);
+        var recordWasClosed = undo.CurrentRecord == record && undo.End(record);
 
         if (result.Success)
             return result;
 
         // Any sign that the record was not closed cleanly or another record followed means undo
         // could revert unrelated work, so no rollback is tried.
-        if (!recordWasCompacted || !allActionsWasClosed ||
+        if (!recordWasCompacted || !recordWasClosed ||
             undo.CurrentRecord != 0 || undo.NextRecord != markerIndex)
             return UnsafeRecovery(result);
 
