@@ -51,7 +51,7 @@ public class SolraNixComponent : GH_Component
         // Tool handlers must be registered before SolveGeometry runs ExecuteAll on the returned
         // calls.
         RhinoToolRegistry.RegisterAll(_executor);
-        PrismLog.Info($"SolraNix component constructed — build='deadlock-fix+logging'; backend='https://api.vendor.example'; loggedIn={!string.IsNullOrEmpty(_state.AuthToken)}");
+        PrismLog.Info($"SolraNix component constructed — backend='https://api.vendor.example'; loggedIn={!string.IsNullOrEmpty(_state.AuthToken)}");
     }
 
     public override Guid ComponentGuid =>
