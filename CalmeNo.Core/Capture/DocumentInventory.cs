@@ -73,8 +73,8 @@ public static class DocumentInventory
             var bb = obj.Geometry.GetBoundingBox(accurate: false);
             if (bb.IsValid)
             {
-                d["min"] = new[] { R(bb.Min.X), R(bb.Min.Y), R(bb.Min.Z) };
-                d["max"] = new[] { R(bb.Max.X), R(bb.Max.Y), R(bb.Max.Z) };
+                d["min"] = new[] { Round(bb.Min.X), Round(bb.Min.Y), Round(bb.Min.Z) };
+                d["max"] = new[] { Round(bb.Max.X), Round(bb.Max.Y), Round(bb.Max.Z) };
             }
         }
         catch { }
@@ -91,7 +91,7 @@ public static class DocumentInventory
         return d;
     }
 
-    static double R(double v) => Math.Round(v, 1);
+    static double Round(double v) => Math.Round(v, 1);
 
     static string SafeUnits(Rhino.RhinoDoc doc)
     {

@@ -22,17 +22,17 @@ public static class HostCapabilities
             var installed = Rhino.PlugIns.PlugIn.GetInstalledPlugIns();
             // The cap counts only added entries, so skipped built-in or unnamed plug-ins do not
             // use up slots.
-            foreach (var guid in installed)
+            foreach (var plugIn in installed)
             {
                 if (plugins.Count >= MaxPlugIns) break;
                 try
                 {
-                    var info = Rhino.PlugIns.PlugIn.GetPlugInInfo(guid.Key);
+                    var info = Rhino.PlugIns.PlugIn.GetPlugInInfo(plugIn.Key);
                     if (info == null) continue;
                     if (info.ShipsWithRhino) continue;
                     // Falls back to the installed name when the info name is blank; a plug-in with
                     // no usable name is left out.
-                    var name = string.IsNullOrWhiteSpace(info.Name) ? guid.Value : info.Name;
+                    var name = string.IsNullOrWhiteSpace(info.Name) ? plugIn.Value : info.Name;
                     if (string.IsNullOrWhiteSpace(name)) continue;
                     // Case-insensitive substring match, so a name containing "rhinogold" anywhere
                     // is flagged.
